@@ -226,7 +226,7 @@ namespace PELRADOR.Tools.Testing
                             {
                                 // The first matching child wins, and later children are never
                                 // examined.
-                                RegKey = subKey;
+                                RegKey = OpenSubKeyWrapper(key, options);
                                 return key;
                             }
                         }
