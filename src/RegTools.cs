@@ -3,9 +3,9 @@
  * matches an expected text, then lets callers read other values from the matched subkey. FindApp
  * walks a fixed sequence of locations. At each one it sets the shared options field and calls
  * AppNameInSubKey, which stores each child subkey's path in the shared key field and tests it
- * through RegValueCompare and GetRegValue. Those two read through key and options, so that state
- * must be set before they are called. LoadSystemVal reads HARDWARE\DESCRIPTION values through a
- * native RegOpenKeyEx call, and the returned handle is wrapped into a RegistryKey by reflection.
+ * through RegValueCompare and GetRegValue. Those two read through hive, key and options, so that
+ * state must be set before they are called. LoadSystemVal reads HARDWARE\DESCRIPTION values through
+ * a native RegOpenKeyEx call, and the returned handle is wrapped into a RegistryKey by reflection.
  */
 using System;
 using System.Reflection;
@@ -32,7 +32,7 @@ namespace PELRADOR.Tools.Testing
         public String key;
         public RegistryKey RegKey;                        // output application subkey
         /// <summary>
-        /// Shared with GetRegValue, so value reads after FindApp use the same hive and view as the
+        /// Shared with GetRegValue, so value reads after FindApp use the same view as the
         /// search step that set it.
         /// </summary>
         private RegWow64Options options;
@@ -104,7 +104,7 @@ namespace PELRADOR.Tools.Testing
         /// </summary>
         public bool FindApp(string appName) {
             string subKeyName = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-            // None makes OpenSubKeyWrapper use the current-user hive in the 32-bit view.
+            // None makes OpenSubKeyWrapper open the hive in the 32-bit view.
             options = RegWow64Options.None;
             key = AppNameInSubKey(RegistryHive.CurrentUser, subKeyName, "DisplayName", appName);
             if (key != null) return true;
@@ -176,9 +176,9 @@ namespace PELRADOR.Tools.Testing
                     if (result.GetType().IsArray)
                     {
                         var buf = ((Array)result);
-                        // Reset to null so the first concatenation starts from empty text rather
-                        // than from the array's own text.
-                        result = null;
+                        // Reset to empty text so the first concatenation starts from it rather
+                        // than from the array's own text, and an empty array gives empty text.
+                        result = "";
                         foreach (var item in buf)
                         {
                             result += item.ToString();
@@ -200,16 +200,17 @@ namespace PELRADOR.Tools.Testing
             // Reopens the subkey at the shared key path on every call, so the result reflects
             // whichever subkey AppNameInSubKey last assigned; values that are not strings come
             // back as null.
-            RegistryKey myKey = OpenSubKeyWrapper(key, options);
-            return myKey.GetValue(keyval) as string;
+            using (RegistryKey myKey = OpenSubKeyWrapper(hive, key, options))
+                return myKey.GetValue(keyval) as string;
         }
 
         public string AppNameInSubKey(RegistryHive p_hive, string p_subKeyName, string p_attributeName, string p_name)
         {
             RegistryKey subKey;
 
-            // The hive opened here is decided by options inside OpenSubKeyWrapper.
-            RegistryKey regSubKey = OpenSubKeyWrapper(p_subKeyName, options);
+            // The hive is kept in the shared hive field, so GetRegValue reads from the same hive.
+            hive = p_hive;
+            RegistryKey regSubKey = OpenSubKeyWrapper(hive, p_subKeyName, options);
 
             try
             {
@@ -217,7 +218,7 @@ namespace PELRADOR.Tools.Testing
                 {
                     foreach (String keyName in regSubKey.GetSubKeyNames())
                     {
-                        using (subKey = OpenSubKeyWrapper(keyName, options))
+                        using (subKey = regSubKey.OpenSubKey(keyName))
                         {
                             // The child's path is stored in key before the comparison because
                             // RegValueCompare reads through that field.
@@ -226,7 +227,7 @@ namespace PELRADOR.Tools.Testing
                             {
                                 // The first matching child wins, and later children are never
                                 // examined.
-                                RegKey = OpenSubKeyWrapper(key, options);
+                                RegKey = OpenSubKeyWrapper(hive, key, options);
                                 return key;
                             }
                         }
@@ -249,19 +250,9 @@ namespace PELRADOR.Tools.Testing
             return "^" + Regex.Escape(value).Replace("\\?", ".").Replace("\\*", ".*") + "$";
         }
 
-        private static RegistryKey OpenSubKeyWrapper(string subKeyName, RegTools.RegWow64Options options)
+        private static RegistryKey OpenSubKeyWrapper(RegistryHive hive, string subKeyName, RegTools.RegWow64Options options)
         {
-            RegistryHive hive;
-            // None selects CurrentUser, and either WOW64 flag selects LocalMachine; only
-            // KEY_WOW64_64KEY switches to the 64-bit view.
-            if (options == RegWow64Options.None)
-            {
-                hive = RegistryHive.CurrentUser;
-            }
-            else
-            {
-                hive = RegistryHive.LocalMachine;
-            }
+            // Only KEY_WOW64_64KEY switches to the 64-bit view.
             RegistryKey rk = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32);
             if (options == RegWow64Options.KEY_WOW64_64KEY)
             {
@@ -292,9 +283,9 @@ namespace PELRADOR.Tools.Testing
                 return null;
             }
 
-            // ownsHandle is false, so the wrapping key will not close the native handle when it is
-            // disposed.
-            return _pointerToRegistryKey((IntPtr)subKeyHandle, writable, false);
+            // ownsHandle is true, so the wrapping key closes the native handle when it is disposed
+            // or collected.
+            return _pointerToRegistryKey((IntPtr)subKeyHandle, writable, true);
         }
 
         private static IntPtr _getRegistryKeyHandle(RegistryKey registryKey)

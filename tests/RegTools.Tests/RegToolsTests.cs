@@ -16,9 +16,9 @@ namespace PELRADOR.Tools.Testing.Tests
         // Mono's registry gives subkey names back in lower case.
         const string Entry = "regtoolstestapp";
 
-        static void Write(bool machine, string path, string valueName, object value)
+        static void Write(RegistryHive hive, string path, string valueName, object value)
         {
-            using (RegistryKey k = (machine ? Registry.LocalMachine : Registry.CurrentUser).CreateSubKey(path))
+            using (RegistryKey k = RegistryKey.OpenBaseKey(hive, RegistryView.Default).CreateSubKey(path))
             {
                 k.SetValue(valueName, value);
             }
@@ -29,15 +29,16 @@ namespace PELRADOR.Tools.Testing.Tests
             foreach (string path in new[] { Uninstall + @"\" + Entry, Wow64Uninstall + @"\" + Entry, Products + @"\" + Entry, List })
             {
                 Registry.CurrentUser.DeleteSubKeyTree(path, false);
+                Registry.ClassesRoot.DeleteSubKeyTree(path, false);
                 Registry.LocalMachine.DeleteSubKeyTree(path, false);
             }
         }
 
         static RegTools FindTestApp()
         {
-            Write(false, Uninstall + @"\" + Entry, "DisplayName", "RegTools Test App 1.0");
-            Write(false, Uninstall + @"\" + Entry, "DisplayVersion", "1.0");
-            Write(false, Uninstall + @"\" + Entry, "EstimatedSize", 42);
+            Write(RegistryHive.CurrentUser, Uninstall + @"\" + Entry, "DisplayName", "RegTools Test App 1.0");
+            Write(RegistryHive.CurrentUser, Uninstall + @"\" + Entry, "DisplayVersion", "1.0");
+            Write(RegistryHive.CurrentUser, Uninstall + @"\" + Entry, "EstimatedSize", 42);
             RegTools regTools = new RegTools(true);
             Assert.True(regTools.FindApp("RegTools Test*"));
             return regTools;
@@ -52,12 +53,12 @@ namespace PELRADOR.Tools.Testing.Tests
         }
 
         [Theory]
-        [InlineData(false, Products, "ProductName", false)]
-        [InlineData(true, Uninstall, "DisplayName", false)]
-        [InlineData(true, Wow64Uninstall, "DisplayName", true)]
-        public void FindApp_SearchesEachLocation(bool machine, string list, string valueName, bool is64Bit)
+        [InlineData(RegistryHive.ClassesRoot, Products, "ProductName", false)]
+        [InlineData(RegistryHive.LocalMachine, Uninstall, "DisplayName", false)]
+        [InlineData(RegistryHive.LocalMachine, Wow64Uninstall, "DisplayName", true)]
+        public void FindApp_SearchesEachLocation(RegistryHive hive, string list, string valueName, bool is64Bit)
         {
-            Write(machine, list + @"\" + Entry, valueName, "RegTools Test App");
+            Write(hive, list + @"\" + Entry, valueName, "RegTools Test App");
             RegTools regTools = new RegTools(is64Bit);
             Assert.True(regTools.FindApp("RegTools Test App"));
             Assert.Equal(list + @"\" + Entry, regTools.key);
@@ -66,7 +67,7 @@ namespace PELRADOR.Tools.Testing.Tests
         [Fact]
         public void FindApp_FalseWithoutMatch()
         {
-            Write(true, Wow64Uninstall + @"\" + Entry, "DisplayName", "RegTools Test App");
+            Write(RegistryHive.LocalMachine, Wow64Uninstall + @"\" + Entry, "DisplayName", "RegTools Test App");
             Assert.False(new RegTools(false).FindApp("RegTools Test App"));
             Assert.False(new RegTools(true).FindApp("RegTools Other App"));
         }
@@ -74,8 +75,8 @@ namespace PELRADOR.Tools.Testing.Tests
         [Fact]
         public void AppNameInSubKey_GivesMatchingChildElseNull()
         {
-            Write(false, List + @"\other", "DisplayName", "Other App");
-            Write(false, List + @"\" + Entry, "DisplayName", "RegTools Test App");
+            Write(RegistryHive.CurrentUser, List + @"\other", "DisplayName", "Other App");
+            Write(RegistryHive.CurrentUser, List + @"\" + Entry, "DisplayName", "RegTools Test App");
             RegTools regTools = new RegTools(false);
             Assert.Equal(List + @"\" + Entry, regTools.AppNameInSubKey(RegistryHive.CurrentUser, List, "DisplayName", "RegTools Test App"));
             Assert.Null(regTools.AppNameInSubKey(RegistryHive.CurrentUser, List + @"\missing", "DisplayName", "RegTools Test App"));
