@@ -10,6 +10,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Text.RegularExpressions;
@@ -59,16 +60,6 @@ namespace PELRADOR.Tools.Testing
             None = 0,
             KEY_WOW64_64KEY = 0x0100,
             KEY_WOW64_32KEY = 0x0200
-        }
-
-        /// <summary>
-        /// Access-mask values passed as samDesired; ReadKey is used unless a writable key is
-        /// requested.
-        /// </summary>
-        enum RegistryRights
-        {
-            ReadKey = 131097,
-            WriteKey = 131078
         }
 
         public RegTools(bool bit)
