@@ -213,7 +213,7 @@ namespace PELRADOR.Tools.Testing
                         {
                             // The child's path is stored in key before the comparison because
                             // RegValueCompare reads through that field.
-                            key = string.Format(@"{0}\{1}", p_subKeyName, keyName ,options);
+                            key = string.Format(@"{0}\{1}", p_subKeyName, keyName);
                             if (RegValueCompare(p_attributeName, p_name))
                             {
                                 // The first matching child wins, and later children are never
